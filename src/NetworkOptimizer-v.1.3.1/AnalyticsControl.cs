@@ -436,7 +436,7 @@ internal sealed class AnalyticsControl : UserControl
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 try
                 {
-                    await System.Net.Dns.GetHostAddressesAsync(host, token);
+                    await System.Net.Dns.GetHostAddressesAsync(host).WaitAsync(token);
                     sw.Stop();
                     dnsTimes.Add(sw.Elapsed.TotalMilliseconds);
                     resultsBox.AppendText($"  Resolved {host}: {sw.Elapsed.TotalMilliseconds:F1}ms\n");
@@ -587,12 +587,12 @@ internal sealed class AnalyticsControl : UserControl
                 File.WriteAllText(sfd.FileName, content);
                 AuditService.Record("BenchmarkExported", $"Path={sfd.FileName}");
                 MessageBox.Show($"Benchmark data successfully exported to:\n{sfd.FileName}", "Benchmark Exported",
-                                PrilaRen.OK, MessageBoxIcon.Information);
+                                MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"Failed to export benchmark: {ex.Message}", "Export Error",
-                                PrilaRen.OK, MessageBoxIcon.Error);
+                                MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
     }

@@ -66,3 +66,39 @@ internal sealed record BackupOption(string Path, DateTime Created, string Machin
 {
     public override string ToString() => $"{Created:g}  |  {Machine}  |  {EntryCount} values";
 }
+
+internal enum SettingScope
+{
+    Global,
+    Interface,
+    AdapterDriver,
+    Afd,
+    Help,
+    LanmanServer,
+    MemoryManagement,
+    QoS,
+    ServiceProvider,
+    SystemProfile,
+    TcpGlobal
+}
+
+internal enum RiskLevel
+{
+    Moderate,
+    Advanced,
+    Expert
+}
+
+internal enum SettingState
+{
+    Default,
+    Optimized,
+    Custom
+}
+
+internal enum HealthSeverity
+{
+    Optimal,
+    Advisory,
+    Warning
+}
