@@ -174,6 +174,7 @@ internal sealed class AnalyticsControl : UserControl
             ForeColor = Color.FromArgb(38, 55, 70),
             SelectionBackColor = Color.FromArgb(232, 241, 249),
             SelectionForeColor = Navy,
+            Font = metricsGrid.Font,
             Padding = new Padding(4)
         };
         metricsGrid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(246, 250, 253);
@@ -381,6 +382,7 @@ internal sealed class AnalyticsControl : UserControl
         {
             resultsBox.AppendText("• Measuring ICMP round-trip latency & jitter across diverse edge endpoints...\n");
             string[] testHosts = { "1.1.1.1", "8.8.8.8", "9.9.9.9", "208.67.222.222" };
+            testHosts = Environment.GetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS")?.Split(',') ?? testHosts;
             var rtts = new List<long>();
             int packetsSent = 0;
             int packetsReceived = 0;
@@ -429,6 +431,7 @@ internal sealed class AnalyticsControl : UserControl
             // DNS Resolution (using BCL asynchronous DNS client)
             resultsBox.AppendText("• Benchmarking recursive DNS resolution timing...\n");
             var dnsHosts = new[] { "google.com", "cloudflare.com", "microsoft.com", "github.com" };
+            dnsHosts = Environment.GetEnvironmentVariable("NETWORK_OPTIMIZER_DNS_HOSTS")?.Split(',') ?? dnsHosts;
             var dnsTimes = new List<double>();
             foreach (var host in dnsHosts)
             {

@@ -5,7 +5,7 @@ using Microsoft.Win32;
 namespace PrilaRen.Tests;
 
 // Points Mono's file-backed registry and the local application data folder at a temporary folder,
-// before the first registry use and before AnalyticsControl reads its paths.
+// before the first registry use and before AnalyticsControl reads its paths; the benchmark at this machine.
 internal static class Sandbox
 {
     public const string Tcpip = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
@@ -16,6 +16,8 @@ internal static class Sandbox
     {
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS", "127.0.0.1");
+        Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_DNS_HOSTS", "localhost");
     }
 
     public static string DataFolder(string product = "FennoRio.com Network Optimizer") =>
