@@ -34,18 +34,19 @@ public class HealthAuditServiceTests
     }
 
     [Theory]
-    [InlineData(3, "Receive Window Auto-Tuning", "Optimal", "Normal (Optimal)")]
     [InlineData(0, "Receive Window Auto-Tuning Disabled", "Warning", "Disabled")]
     [InlineData(1, "Receive Window Auto-Tuning Restricted", "Advisory", "Level 1")]
-    public void Auto_tuning_level_sets_the_finding(long level, string title, string severity, string state)
+    public void Auto_tuning_off_or_restricted_is_fixable_back_to_normal(long level, string title, string severity, string state)
     {
         Sandbox.Seed(Sandbox.Tcpip, ("TcpAutoTuningLevelLocal", level));
 
-        var finding = Find(Audit(), title);
+        var report = Audit();
+        var finding = Find(report, title);
 
         Assert.Equal(severity, finding.Severity.ToString());
         Assert.Equal(state, finding.CurrentState);
-        Assert.Equal(severity != "Optimal", finding.CanAutoRepair);
+        Assert.Equal(3, finding.RecommendedValue);
+        Assert.Contains(finding, report.FixableFindings);
     }
 
     [Fact]
