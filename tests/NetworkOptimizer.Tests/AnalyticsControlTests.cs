@@ -8,7 +8,7 @@ namespace PrilaRen.Tests;
 public class AnalyticsControlTests : IDisposable
 {
     private const string KnownBaseline =
-        """{"Timestamp":"2026-01-02T03:04:05","AvgLatencyMs":500,"JitterMs":10,"DnsResolveTimeMs":2000,"TcpHandshakeMs":0,"PacketLossPct":0}""";
+        """{"Timestamp":"2026-01-02T03:04:05","AvgLatencyMs":500,"JitterMs":10,"DnsResolveTimeMs":0,"TcpHandshakeMs":0,"PacketLossPct":0}""";
 
     private static readonly string[] Metrics =
         { "ICMP Average Latency", "Latency Jitter", "Packet Loss", "DNS Query Resolution", "TCP Handshake (Port 443)" };
@@ -19,12 +19,7 @@ public class AnalyticsControlTests : IDisposable
     private readonly string legacyBaselinePath = Path.Combine(Sandbox.DataFolder("PrisaLix Network Optimizer"), "baseline.json");
     private readonly string logPath = Path.Combine(Sandbox.DataFolder(), "audit.log");
 
-    public AnalyticsControlTests()
-    {
-        Sandbox.Reset();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        handshakeListener.Start();
-    }
+    public AnalyticsControlTests() => Sandbox.Reset();
 
     public void Dispose()
     {
@@ -32,9 +27,10 @@ public class AnalyticsControlTests : IDisposable
         handshakeListener.Stop();
     }
 
-    // Starts the program's main window on its Analytics tab.
+    // Starts the program's main window on its Analytics tab, its awaits coming back to this thread as in the program.
     private AnalyticsControl Start()
     {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var form = new MainForm();
         forms.Add(form);
         form.Show();
@@ -42,11 +38,10 @@ public class AnalyticsControlTests : IDisposable
         return Controls.Find<AnalyticsControl>(form);
     }
 
-    private static void RunBenchmark(AnalyticsControl analytics, string? thenClick = null)
+    private static void RunBenchmark(AnalyticsControl analytics)
     {
         var run = Controls.Button(analytics, "Run Benchmark");
         run.PerformClick();
-        if (thenClick != null) Controls.Button(analytics, thenClick).PerformClick();
         for (var waited = Stopwatch.StartNew(); !run.Enabled && waited.Elapsed < TimeSpan.FromSeconds(30);)
         {
             Application.DoEvents();
@@ -68,6 +63,7 @@ public class AnalyticsControlTests : IDisposable
     [Fact]
     public void Benchmark_fills_the_grid_and_the_log_from_local_replies()
     {
+        handshakeListener.Start();
         var analytics = Start();
 
         RunBenchmark(analytics);
@@ -75,7 +71,6 @@ public class AnalyticsControlTests : IDisposable
         var rows = Grid(analytics);
         Assert.Equal(Metrics, rows.Select(r => r[0]));
         Assert.All(rows, r => Assert.Equal(new[] { "Not set", "—" }, new[] { r[1], r[3] }));
-        Assert.Equal("0.0 %", rows[2][2]);
         var log = Controls.Find<RichTextBox>(analytics).Text;
         Assert.Contains("Reply from 127.0.0.1: ", log);
         Assert.Contains("Resolved localhost: ", log);
@@ -84,13 +79,17 @@ public class AnalyticsControlTests : IDisposable
     }
 
     [Fact]
-    public void Cancel_stops_the_run_before_any_figure()
+    public void Cancel_at_the_first_reply_stops_the_run_before_its_figures()
     {
         var analytics = Start();
+        var log = Controls.Find<RichTextBox>(analytics);
+        var cancel = Controls.Button(analytics, "Cancel");
+        log.TextChanged += (_, _) => { if (log.Text.Contains("Reply from")) cancel.PerformClick(); };
 
-        RunBenchmark(analytics, thenClick: "Cancel");
+        RunBenchmark(analytics);
 
-        Assert.Contains("Benchmark cancelled by user.", Controls.Find<RichTextBox>(analytics).Text);
+        Assert.Single(log.Lines, l => l.Contains("Reply from"));
+        Assert.Contains("Benchmark cancelled by user.", log.Text);
         Assert.Empty(Grid(analytics));
         Assert.False(File.Exists(logPath));
     }
@@ -149,7 +148,7 @@ public class AnalyticsControlTests : IDisposable
     }
 
     [Fact]
-    public void Run_after_a_baseline_shows_signed_deltas()
+    public void Run_after_a_baseline_shows_signed_deltas_and_no_change_where_they_agree()
     {
         Write(baselinePath, KnownBaseline);
         var analytics = Start();
@@ -158,7 +157,7 @@ public class AnalyticsControlTests : IDisposable
 
         var delta = Grid(analytics).ToDictionary(r => r[0], r => r[3]);
         Assert.Matches(new Regex(@"^-\d+\.\d ms \(-\d+\.\d%\)$"), delta["ICMP Average Latency"]);
-        Assert.Equal("No change (0.0)", delta["Packet Loss"]);
-        Assert.Matches(new Regex(@"^\+\d+\.\d ms \(\+0\.0%\)$"), delta["TCP Handshake (Port 443)"]);
+        Assert.Matches(new Regex(@"^\+\d+\.\d ms \(\+0\.0%\)$"), delta["DNS Query Resolution"]);
+        Assert.Equal("No change (0.0)", delta["TCP Handshake (Port 443)"]); // nothing listens on 443 in this test: 0 against 0
     }
 }

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 namespace PrilaRen.Tests;
 
@@ -16,7 +16,7 @@ internal static class Sandbox
     {
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-        Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS", "127.0.0.1");
+        Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS", "127.0.0.1,127.0.0.2,127.0.0.3,127.0.0.4");
         Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_DNS_HOSTS", "localhost");
     }
 
