@@ -53,7 +53,7 @@ internal sealed record HealthAuditReport(
                 HealthSeverity.Advisory => "▲ Advisory",
                 _ => "✖ Warning"
             };
-            sb.AppendLine($"| {sev} | {f.Category} | {f.Title} | {f.CurrentState} | {f.Recommendation} |");
+            sb.AppendLine($"| {sev} | {f.Category} | {f.Title} | {f.CurrentState.Replace("|", "\\|")} | {f.Recommendation} |");
         }
         sb.AppendLine();
 

@@ -384,6 +384,7 @@ internal sealed class AnalyticsControl : UserControl
             string[] testHosts = { "1.1.1.1", "8.8.8.8", "9.9.9.9", "208.67.222.222" };
             testHosts = Environment.GetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS")?.Split(',') ?? testHosts;
             var rtts = new List<long>();
+            var rttHosts = new List<string>();
             int packetsSent = 0;
             int packetsReceived = 0;
 
@@ -403,6 +404,7 @@ internal sealed class AnalyticsControl : UserControl
                             {
                                 packetsReceived++;
                                 rtts.Add(reply.RoundtripTime);
+                                rttHosts.Add(host);
                                 resultsBox.AppendText($"  Reply from {host}: {reply.RoundtripTime}ms\n");
                             }
                         }
@@ -419,11 +421,14 @@ internal sealed class AnalyticsControl : UserControl
             if (rtts.Count > 1)
             {
                 double sumDiff = 0;
+                int pairs = 0;
                 for (int i = 1; i < rtts.Count; i++)
                 {
+                    if (rttHosts[i] != rttHosts[i - 1]) continue; // jitter is the variation within one host's replies
                     sumDiff += Math.Abs(rtts[i] - rtts[i - 1]);
+                    pairs++;
                 }
-                jitter = sumDiff / (rtts.Count - 1);
+                jitter = pairs > 0 ? sumDiff / pairs : 0;
             }
 
             double lossPct = packetsSent > 0 ? ((double)(packetsSent - packetsReceived) / packetsSent) * 100.0 : 0.0;
@@ -473,6 +478,7 @@ internal sealed class AnalyticsControl : UserControl
                 catch (OperationCanceledException) { throw; }
                 catch { }
             }
+            token.ThrowIfCancellationRequested();
             double avgTcp = tcpTimes.Count > 0 ? tcpTimes.Average() : 0;
 
             var snapshot = new BenchmarkSnapshot(DateTime.Now, avgLatency, jitter, avgDns, avgTcp, lossPct);

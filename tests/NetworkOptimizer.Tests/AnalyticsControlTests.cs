@@ -95,6 +95,34 @@ public class AnalyticsControlTests : IDisposable
     }
 
     [Fact]
+    public void Cancel_during_the_last_handshake_stops_the_run_before_its_figures()
+    {
+        var stalled = new TcpListener(IPAddress.Parse("127.0.0.4"), 443);
+        stalled.Start(0);
+        using var queued = new TcpClient("127.0.0.4", 443); // fills the backlog: the benchmark's handshake waits
+        var hosts = Environment.GetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS");
+        Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS", "127.0.0.4");
+        try
+        {
+            var analytics = Start();
+            var log = Controls.Find<RichTextBox>(analytics);
+            var cancel = Controls.Button(analytics, "Cancel");
+            log.TextChanged += (_, _) => { if (log.Text.EndsWith("(port 443)...\n")) analytics.BeginInvoke(cancel.PerformClick); };
+
+            RunBenchmark(analytics);
+
+            Assert.Contains("Benchmark cancelled by user.", log.Text);
+            Assert.Empty(Grid(analytics));
+            Assert.False(File.Exists(logPath));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("NETWORK_OPTIMIZER_BENCHMARK_HOSTS", hosts);
+            stalled.Stop();
+        }
+    }
+
+    [Fact]
     public void Saved_baseline_is_loaded_at_the_next_start()
     {
         var analytics = Start();

@@ -31,7 +31,7 @@ public class HealthAuditControlTests
     {
         var report = new HealthAuditReport(75, new[]
         {
-            new AuditFinding("A", "TCP Stack", HealthSeverity.Optimal, "on", "keep", "why"),
+            new AuditFinding("A", "Adapter Status", HealthSeverity.Optimal, "Ethernet | Link Speed: 1.0 Gbps", "keep", "why"),
             new AuditFinding("B", "TCP Stack", HealthSeverity.Advisory, "off", "try", "why"),
             new AuditFinding("C", "DNS", HealthSeverity.Warning, "bad", "fix", "why"),
             new AuditFinding("D", "DNS", HealthSeverity.Warning, "bad", "fix", "why"),
@@ -41,6 +41,7 @@ public class HealthAuditControlTests
 
         Assert.Contains("- **Overall Network Health Score**: 75 / 100", lines);
         Assert.Contains("- **Findings Summary**: 1 Optimal, 1 Advisory, 2 Warning(s)", lines);
+        Assert.Contains(@"| ✔ Optimal | Adapter Status | A | Ethernet \| Link Speed: 1.0 Gbps | keep |", lines);
         Assert.Equal(new[] { "✔ Optimal", "▲ Advisory", "✖ Warning", "✖ Warning" },
             lines.Where(l => l.StartsWith("| ") && !l.StartsWith("| Status") && !l.StartsWith("| :")).Select(l => l.Split('|')[1].Trim()));
     }
