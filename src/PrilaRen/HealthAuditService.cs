@@ -12,7 +12,7 @@ internal static class HealthAuditService
         var findings = new List<AuditFinding>();
         var tcp = RegistryService.ReadWindowsTcpValues();
 
-        // 1. TCP Receive Window Auto-Tuning
+        // TCP Receive Window Auto-Tuning
         var autoTuning = SettingCatalog.Global.FirstOrDefault(s => s.Name == "TcpAutoTuningLevelLocal");
         if (tcp.TryGetValue("TcpAutoTuningLevelLocal", out var autoTuneLevel))
         {
@@ -37,7 +37,7 @@ internal static class HealthAuditService
             }
         }
 
-        // 2. RSS (Receive Side Scaling)
+        // RSS (Receive Side Scaling)
         var rss = SettingCatalog.Global.FirstOrDefault(s => s.Name == "EnableRSS");
         if (tcp.TryGetValue("EnableRSS", out var rssVal))
         {
@@ -55,7 +55,7 @@ internal static class HealthAuditService
             }
         }
 
-        // 3. PMTU Discovery
+        // PMTU Discovery
         var pmtu = SettingCatalog.Global.FirstOrDefault(s => s.Name == "EnablePMTUDiscovery");
         if (pmtu != null)
         {
@@ -74,7 +74,7 @@ internal static class HealthAuditService
             }
         }
 
-        // 4. ECN (Explicit Congestion Notification)
+        // ECN (Explicit Congestion Notification)
         if (tcp.TryGetValue("EcnCapability", out var ecn))
         {
             if (ecn == 1)
@@ -91,7 +91,7 @@ internal static class HealthAuditService
             }
         }
 
-        // 5. Legacy AFD Static Buffers (DefaultReceiveWindow)
+        // Legacy AFD Static Buffers (DefaultReceiveWindow)
         var afd = SettingCatalog.Global.FirstOrDefault(s => s.Name == "DefaultReceiveWindow");
         if (afd != null)
         {
@@ -111,7 +111,7 @@ internal static class HealthAuditService
             }
         }
 
-        // 6. Network Throttling
+        // Network Throttling
         var multimedia = SettingCatalog.Global.FirstOrDefault(s => s.Name == "NetworkThrottlingIndex");
         if (multimedia != null)
         {
@@ -132,7 +132,7 @@ internal static class HealthAuditService
             }
         }
 
-        // 7. Adapter Status (Up / Down)
+        // Adapter Status (Up / Down)
         try
         {
             var adapters = NetworkInterface.GetAllNetworkInterfaces()
@@ -183,7 +183,7 @@ internal static class HealthAuditService
         }
         catch { }
 
-        // 8. Adapter Interface specific settings
+        // Adapter Interface specific settings
         if (!string.IsNullOrEmpty(adapterKey))
         {
             string adapterDisplayName = !string.IsNullOrEmpty(adapterName) ? adapterName : "Selected Adapter";
