@@ -151,7 +151,7 @@ internal static class HealthAuditService
                 {
                     double gbps = iface.Speed / 1_000_000_000.0;
                     string speedStr = gbps >= 1.0 ? $"{gbps:F1} Gbps" : $"{(iface.Speed / 1_000_000.0):F0} Mbps";
-                    findings.Add(new AuditFinding($"Active Adapter: " + iface.Name, "Adapter Status", HealthSeverity.Optimal,
+                    findings.Add(new AuditFinding("Active Adapter: " + iface.Name, "Adapter Status", HealthSeverity.Optimal,
                         $"{iface.NetworkInterfaceType} | Link Speed: {speedStr}", "Adapter link active and operational.",
                         "Interface is reporting healthy link state."));
 
